@@ -1,3 +1,6 @@
+using System.IO;
+using System.Text.Json;
+
 namespace ElroVan {
     public class AppSettings {
         public string Theme { get; set; } = "win11";
@@ -24,5 +27,15 @@ namespace ElroVan {
         /// Maximized is stored separately so the normal bounds above survive a maximised session.
         /// </summary>
         public bool WinMaximized { get; set; } = false;
+
+        /// <summary>
+        /// A missing file gives the defaults.
+        /// </summary>
+        public static AppSettings Load(string path) => File.Exists(path) ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path)) : new AppSettings();
+
+        public void Save(string path) {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+        }
     }
 }

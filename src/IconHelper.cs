@@ -240,5 +240,17 @@ namespace ElroVan {
             } catch { }
             return null;
         }
+
+        // Dosyanın ilişkili ikonunu dondurulmuş bir ImageSource olarak verir; dosya yoksa ya da okunamazsa null.
+        public static ImageSource IconFromFile(string path) {
+            try {
+                if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
+                using var icon = System.Drawing.Icon.ExtractAssociatedIcon(path);
+                if (icon == null) return null;
+                var src = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                src.Freeze();
+                return src;
+            } catch { return null; }
+        }
     }
 }

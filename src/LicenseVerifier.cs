@@ -16,6 +16,11 @@ namespace ElroVan {
         /// </summary>
         public enum Result { Valid, Invalid, NetworkError }
 
+        /// <summary>
+        /// The verify address; the program keeps the default, a test points it at its own server.
+        /// </summary>
+        public static string VerifyUrl { get; set; } = "https://api.gumroad.com/v2/licenses/verify";
+
         public static async Task<Result> VerifyAsync(string productId, string key) {
             try {
                 // A 15-second timeout bounds the wait; a timeout surfaces as an exception and is
@@ -26,7 +31,7 @@ namespace ElroVan {
                     new KeyValuePair<string,string>("license_key", key.Trim()),
                     new KeyValuePair<string,string>("increment_uses_count", "false"),
                 });
-                var resp = await http.PostAsync("https://api.gumroad.com/v2/licenses/verify", form);
+                var resp = await http.PostAsync(VerifyUrl, form);
                 // Server errors count as a network problem, while 4xx bodies are parsed and
                 // normally read as Invalid.
                 if ((int)resp.StatusCode >= 500) return Result.NetworkError;
