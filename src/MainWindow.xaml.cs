@@ -109,7 +109,6 @@ namespace ElroVan {
         }
 
         void LoadStartup() {
-            startupEntries.Clear();
             foreach (var (hive, path) in ThreeViews(RunKey)) {
                 using var key = hive.OpenSubKey(path);
                 if (key == null) continue;
