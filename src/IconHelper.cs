@@ -188,8 +188,9 @@ namespace ElroVan {
                         long len = 0; try { len = new FileInfo(f).Length; } catch { }
                         string fn = Normalize(baseName);
                         // Names shorter than 3 characters after normalising never count as
-                        // matches, so short names like "ui" do not match everything.
-                        bool m = fn.Length >= 3 && (nameNorm.Contains(fn) || fn.Contains(nameNorm));
+                        // matches, so short names like "ui" do not match everything; nor does an
+                        // empty normalised display name.
+                        bool m = fn.Length >= 3 && nameNorm.Length > 0 && (nameNorm.Contains(fn) || fn.Contains(nameNorm));
                         found.Add((f, len, m));
                     }
                     if (depth >= 2) return;
