@@ -152,9 +152,9 @@ namespace ElroVan {
             using (var dc = dv.RenderOpen()) {
                 // With a badge the logo is inset 6 on each side, so it fits a 36x36 area; without
                 // one it fills 48.
-                double bgR = bg != null ? 6 : 0;
+                double inset = bg != null ? 6 : 0;
                 if (bg != null) dc.DrawRoundedRectangle(bg, null, new Rect(0, 0, 48, 48), 8, 8);
-                double inner = 48 - 2 * bgR;
+                double inner = 48 - 2 * inset;
                 // Uniform scale to fit: a 100x50 crop into 36 gives scale 0.36, drawn 36x18 and
                 // centred at (6, 15).
                 double scale = Math.Min(inner / cropped.PixelWidth, inner / cropped.PixelHeight);
