@@ -86,18 +86,18 @@ namespace ElroVan {
         //    çok açık logoya koyu, çok koyu logoya açık bir rozet ver.
         // Kırpılmış logoyu 48x48 bir ikonun ortasına ölçekleyerek çizer.
         private static ImageSource BuildIcon(string file, string bgName) {
-            var src0 = new BitmapImage();
-            src0.BeginInit();
-            src0.UriSource = new Uri(file);
+            var original = new BitmapImage();
+            original.BeginInit();
+            original.UriSource = new Uri(file);
             // OnLoad reads the file fully during EndInit so the file is not held open and the
             // frozen bitmap can be used across threads.
-            src0.CacheOption = BitmapCacheOption.OnLoad;
-            src0.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
-            src0.EndInit();
-            src0.Freeze();
+            original.CacheOption = BitmapCacheOption.OnLoad;
+            original.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
+            original.EndInit();
+            original.Freeze();
             // Pbgra32 gives a fixed 4 bytes per pixel with alpha at offset 3, which the index
             // arithmetic below relies on.
-            var src = new FormatConvertedBitmap(src0, PixelFormats.Pbgra32, null, 0);
+            var src = new FormatConvertedBitmap(original, PixelFormats.Pbgra32, null, 0);
             int w = src.PixelWidth, h = src.PixelHeight;
             if (w <= 0 || h <= 0) return null;
 
